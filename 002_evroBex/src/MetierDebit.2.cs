@@ -9,7 +9,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using TemplateObjet;
-using TemplateObjet.API;
 
 namespace evroBex
 {
