@@ -146,7 +146,7 @@ namespace RepGestionBase
                 {
                     var row = new Dictionary<string, object>();
                     for (int i = 0; i < reader.FieldCount; i++)
-                        row[reader.GetName(i)] = reader.IsDBNull(i) ? null : reader.GetValue(i);
+                        row[reader.GetName(i)] = reader.IsDBNull(i) ? null : ContexteMetier.Valeur(reader.GetValue(i));
                     rows.Add(row);
                 }
             return rows;

@@ -53,6 +53,12 @@ namespace RepGestionSQL
             return new NpgsqlParameter(name, value ?? DBNull.Value);
         }
 
+        /// <summary>A date column reads as a DateTime.</summary>
+        public static object Valeur(object v)
+        {
+            return v is DateOnly d ? d.ToDateTime(TimeOnly.MinValue) : v;
+        }
+
         public int Execute(string sql, params object[] values)
         {
             using (var cmd = Command(sql, values))
@@ -68,7 +74,8 @@ namespace RepGestionSQL
                 while (reader.Read())
                 {
                     var row = new object[reader.FieldCount];
-                    reader.GetValues(row);
+                    for (int i = 0; i < row.Length; i++)
+                        row[i] = Valeur(reader.GetValue(i));
                     rows.Add(row);
                 }
             foreach (var row in rows)
@@ -80,7 +87,7 @@ namespace RepGestionSQL
         {
             using (var cmd = Command(sql, values))
             {
-                var v = cmd.ExecuteScalar();
+                var v = Valeur(cmd.ExecuteScalar());
                 return v is DBNull ? null : v;
             }
         }
