@@ -151,6 +151,7 @@ namespace evroBex
 						if (code.Count > 0 && code[0] == 2)
 						{
 							ContexteMetier.Logs.Warning("Erreur de débit déséquilibre : \n" + MetierDebit.InfoVente());
+							ContexteMetier.RollBack();
 							return;
 						}
 
