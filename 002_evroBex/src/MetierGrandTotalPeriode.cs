@@ -273,14 +273,14 @@ namespace evroBex
 
                 //si la cloture de cette exercice est déjà faite c'est bon on fait le suivant
                 var idslast = ContexteMetier.SQLReader($"SELECT max(code_grandtotalperiodeexercice) FROM grandtotalperiodeexercice WHERE no_grandtotalperiodeexercice & 16383 = {ContexteMetier.NUR} and terminer is not null and terminer")?.ToString();
-                //si l'exercice n'existe pas on se met sur la premier année
+                //si l'exercice n'existe pas on se met sur la premier année, sinon sur l'année qui suit la dernière clôturée
                 if (idslast == null)
                     idslast = "2019";
                 else
-                    idslast = idslast.Substring(0, 4);
+                    idslast = (Convert.ToInt32(idslast.Substring(0, 4)) + 1).ToString();
 
-                // Example: last closed 2023 with year end in December gives datef 1 Dec 2023 and
-                // dtdeb 1 Jan 2024, the month after that year end.
+                // Example: last closed 2023 with year end in December gives datef 1 Dec 2024 and
+                // dtdeb 1 Jan 2025, the month after the year end of the next year to close.
                 var datef = new DateTime(Convert.ToInt32(idslast), moiref.Value, 1);
                 var dtdeb = datef.AddMonths(1);
                 //On refuse le traitement de la fin de mois tant que l'on est dans la première date
