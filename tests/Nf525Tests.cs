@@ -78,6 +78,17 @@ namespace Tests
         }
 
         [Fact]
+        public void JourneeJamaisOuverte()
+        {
+            var no = _D.Db.Ins("entvte", new { no_magasin = _D.Magasin, caisse = (short)1, date_vte = DateTime.Today });
+            var jrn = MetierJourneeVente.LoadEntVte(_Ctx, no, true, true);
+            Assert.Equal((int)MetierJourneeVente.RetourCloture.NonOuverte, jrn.Cloture(_Ctx));
+            Assert.NotEqual("", MetierJourneeVente.DescriptionErreurCloture(jrn.Cloture(_Ctx)));
+            Assert.Equal(1, jrn.GetCodeMagasin());
+            Assert.False((bool)_D.Db.Sql("SELECT cloture FROM entvte"));
+        }
+
+        [Fact]
         public void ClotureNonSigneePuisMoisSuivant()
         {
             var mois = _Mois.AddMonths(-5);
