@@ -170,7 +170,17 @@ namespace RepGestionBase
         /// <summary>Loads the first row that the conditions select; a linked row points its parent's column at it.</summary>
         public void Read(ContexteMetier ctx, ChampWhere[] where)
         {
-            var rows = _Lire(ctx, $"SELECT * FROM {Nom} WHERE " + string.Join(" AND ", where.Select(w => "(" + w.Where + ")")) + " LIMIT 1");
+            _Trouve(_Lire(ctx, $"SELECT * FROM {Nom} WHERE " + string.Join(" AND ", where.Select(w => "(" + w.Where + ")")) + " LIMIT 1"));
+        }
+
+        /// <summary>Loads the row of that key, as Read with conditions does.</summary>
+        public void Read(ContexteMetier ctx, object cle)
+        {
+            _Trouve(_Lire(ctx, $"SELECT * FROM {Nom} WHERE {Cle} = @p0", cle));
+        }
+
+        private void _Trouve(List<Dictionary<string, object>> rows)
+        {
             if (rows.Count > 0)
                 _Charger(rows[0]);
             else if (_Lien)
@@ -500,7 +510,6 @@ namespace RepGestionBase.Replication
         private readonly DateTime _Date;
         private readonly string _Code;
         private readonly TypeGeneneration _Type;
-        public string Fichier;
 
         public InsArchive(DateTime date, string code, TypeGeneneration type)
         {
@@ -544,8 +553,7 @@ namespace RepGestionBase.Replication
             }
             var dossier = (string)ctx.SQLReader("SELECT dossier_archive FROM parametre");
             Directory.CreateDirectory(dossier);
-            Fichier = Path.Combine(dossier, $"{table}_{_Date:yyyyMM}_{_Code}.txt");
-            File.WriteAllLines(Fichier, lignes);
+            File.WriteAllLines(Path.Combine(dossier, $"{table}_{_Date:yyyyMM}_{_Code}.txt"), lignes);
         }
 
         private static bool _Verification(string NameFile, TypeGeneneration type)

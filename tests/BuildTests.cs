@@ -131,7 +131,7 @@ namespace Tests
             Assert.Null(ctx.SQLReader("SELECT no_code FROM code WHERE code = 'aucun'"));
             Assert.Null(ctx.SQLReader("SELECT NULL::text"));
             var codes = new List<string>();
-            ctx.SQLReader("SELECT no_code FROM code ORDER BY no_code", data => codes.Add((string)ctx.SQLReader("SELECT code FROM code WHERE no_code = " + data.DataReader.GetInt64(0))));
+            ctx.SQLReader("SELECT no_code FROM code ORDER BY no_code", data => codes.Add((string)ctx.SQLReader("SELECT code FROM code WHERE no_code = @p0", data.DataReader.GetInt64(0))));
             Assert.Equal(new[] { "123", "456", "789" }, codes);
             Assert.Equal(0L, ctx.SqlQueryScalar<long>("SELECT no_code FROM code WHERE code = 'aucun'"));
         }

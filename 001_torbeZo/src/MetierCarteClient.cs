@@ -65,7 +65,7 @@ namespace torbeZo
         /// <summary>Reads the card again, with its type and the type's rewards.</summary>
         public void LoadMetaCarte(ContexteMetier ContexteMetier, DateTime Date)
         {
-            _Carte.Read(ContexteMetier, new[] { new ChampWhere("carte", $"carte.no_carte = {NoCarte}", "", "") });
+            _Carte.Read(ContexteMetier, NoCarte);
             MetierTypeCarteClient = new MetierTypeCarteClient((TypeCarte)ContexteMetier.SqlQueryScalar<int>("SELECT actioncarte FROM typecarte WHERE no_typecarte = @p0", _Carte["no_typecarte"]));
             Cadeaux = new List<InfoCadeaux>();
             ContexteMetier.SQLReader("SELECT point, montant, pourcentage FROM recompense WHERE no_typecarte = @p0 ORDER BY point", data =>

@@ -32,7 +32,7 @@ namespace torbeZo
         public static MetierClient LoadFromClient(ContexteMetier ContexteMetier, long NoMembre)
         {
             var client = new MetierClient(ContexteMetier);
-            client._Membre.Read(ContexteMetier, new[] { new ChampWhere("membre", $"membre.no_membre = {NoMembre}", "", "") });
+            client._Membre.Read(ContexteMetier, NoMembre);
             return client;
         }
 

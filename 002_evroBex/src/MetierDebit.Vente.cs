@@ -62,7 +62,7 @@ namespace evroBex
         public static MetierDebit LoadLigVte(ContexteMetier ContexteMetier, long NoLigVte)
         {
             var md = new MetierDebit(ContexteMetier);
-            md._LigVte.Read(ContexteMetier, new[] { new ChampWhere("ligvte", $"ligvte.no_ligvte = {NoLigVte}", "", "") });
+            md._LigVte.Read(ContexteMetier, NoLigVte);
             if (!md.IsCreation())
             {
                 md._MetierJourneeVente = MetierJourneeVente.LoadEntVte(ContexteMetier, (long)md._LigVte["no_entvte"], true, true);
@@ -268,7 +268,7 @@ namespace evroBex
             internal void _AffecteLibelleProduit(ContexteMetier ContexteMetier)
             {
                 var no = ContexteMetier.SQLReader("INSERT INTO libelleproduit (libelle) VALUES (@p0) ON CONFLICT (libelle) DO UPDATE SET libelle = EXCLUDED.libelle RETURNING no_libelleproduit", _FormatDescriptif());
-                _DetVte.GetTable("libelleproduit").Read(ContexteMetier, new[] { new ChampWhere("libelleproduit", $"libelleproduit.no_libelleproduit = {no}", "", "") });
+                _DetVte.GetTable("libelleproduit").Read(ContexteMetier, no);
             }
         }
     }

@@ -60,7 +60,7 @@ namespace evroBex
 
         private void _Lire(ContexteMetier ContexteMetier, long NoEntVte)
         {
-            _EntVte.Read(ContexteMetier, new[] { new ChampWhere("entvte", $"entvte.no_entvte = {NoEntVte}", "", "") });
+            _EntVte.Read(ContexteMetier, NoEntVte);
         }
 
         internal TClassTable EntVte { get { return _EntVte; } }
@@ -96,7 +96,7 @@ namespace evroBex
             if (!_GroupesTaxe.TryGetValue(NoGroupeTaxe, out var groupe))
             {
                 var ligne = new TClassTables(null, new TRefTable("groupe_taxe"), new ContexteCMetier(_ContexteMetier));
-                ligne.Read(_ContexteMetier, new[] { new ChampWhere("groupe_taxe", $"groupe_taxe.no_groupe_taxe = {NoGroupeTaxe}", "", "") });
+                ligne.Read(_ContexteMetier, NoGroupeTaxe);
                 _GroupesTaxe[NoGroupeTaxe] = groupe = ligne;
             }
             return groupe;
