@@ -60,7 +60,7 @@ namespace RepGestionBase
                     {
                         int i = 0;
                         foreach (var c in col.Types.Keys)
-                            _Valeurs[c] = data.DataReader.GetValue(i++);
+                            this[c] = data.DataReader.GetValue(i++);
                     });
             }
         }

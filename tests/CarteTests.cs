@@ -56,6 +56,22 @@ namespace Tests
         }
 
         [Fact]
+        public void UneAutreCarteRetireLesCadeaux()
+        {
+            Carte("CF1", _Permanente);
+            Carte("CF2", _Permanente);
+            _Md.AddCarte(_Ctx, null, cfid: "CF1");
+            _Md.AddDetail(_Ctx, "111", TAction.Cadeau).InfoCadeaux = new MetierCarteClient.InfoCadeaux { Point = 40 };
+            _Md.AddModReg("chq", 0m);
+            _Md.AddCadeauBonEnFin(5m);
+            _Md.AddCarte(_Ctx, null, cfid: "CF1");
+            Assert.Equal((40, true), (_Md.GetTotalPointUse(), _Md.IsBonCadeaux()));
+
+            _Md.AddCarte(_Ctx, null, cfid: "CF2");
+            Assert.Equal((0, 0, false), (_Md.GetTotalPointUse(), _Md.GetDetVtes().Count, _Md.IsBonCadeaux()));
+        }
+
+        [Fact]
         public void BonSurLeReglementCheque()
         {
             Carte("CF1", _Permanente);

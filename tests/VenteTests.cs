@@ -76,6 +76,23 @@ namespace Tests
         }
 
         [Fact]
+        public void LigneSansPrixEtRemiseRegleeApres()
+        {
+            _Md.AddDetail(_Ctx, "222", TAction.Vente);
+            _Md.AddDetail(_Ctx, _D.SousFamille, 2, 5m);
+            _Md.AddDetail(_Ctx, _D.SousFamille, 2);
+            Assert.Equal(33.33m, Math.Round(_Md.PourcentageRemiseTotal(), 2));
+            _Md.AddModReg("ru", 3m);
+            _Md.AddModReg("esp", 27m);
+            Assert.True(_Md.CheckData(_Ctx, out _));
+            _Md.Sauvegarde(_Ctx);
+
+            var lu = MetierDebit.LoadLigVte(_Ctx, (long)_Md.GetPrincipalMagicField("no_ligvte").Valeur);
+            Assert.Equal(new[] { 20m, 10m, 0m }, lu.GetDetVtes().Select(l => l.PVT));
+            Assert.Equal(new[] { 2m, 1m, 0m }, lu.GetDetVtes().Select(l => l.RemiseTTC));
+        }
+
+        [Fact]
         public void LibellesDesLignes()
         {
             var ligne = _Md.AddDetail(_Ctx, "111", TAction.Vente);

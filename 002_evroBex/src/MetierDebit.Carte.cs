@@ -29,6 +29,8 @@ namespace evroBex
             var carte = MetierCarteClient.LoadFromCarteClient(ContexteMetier, NoCarte, NoMembre, cfid).FirstOrDefault();
             if (carte == null)
                 return null;
+            if (IsCarte() && MetierCarteClient.NoCarte != carte.NoCarte)
+                ResetCadeaux();
             MetierCarteClient = carte;
             _LigVte["no_carte"] = carte.NoCarte;
             _Totalpoint = carte.Points;

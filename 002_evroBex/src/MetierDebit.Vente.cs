@@ -51,9 +51,10 @@ namespace evroBex
             return codes;
         }
 
-        /// <summary>Each line keeps its total in pvtttc.</summary>
+        /// <summary>The ticket discount is spread over the lines, then each line keeps its total in pvtttc.</summary>
         public override void Sauvegarde(ContexteMetier ContexteMetier)
         {
+            Calcule_Remise_Article();
             foreach (DetVte _DetVte in GetDetVtes())
                 _DetVte._DetVte["pvtttc"] = _DetVte.PVT;
             base.Sauvegarde(ContexteMetier);
@@ -93,7 +94,7 @@ namespace evroBex
         public void SetLigVteTag(string Tag) { _LigVte["tag"] = Tag; }
         public void SetLigVteLibelle(string Libelle) { _LigVte["libelle"] = Libelle; }
 
-        /// <summary>No promotion rule exists here: the ticket discount spread is kept current.</summary>
+        /// <summary>No promotion rule exists here: the ticket discount is spread over the lines as they stand.</summary>
         public void ValidePromo(bool Force)
         {
             Calcule_Remise_Article();
@@ -231,10 +232,10 @@ namespace evroBex
                 set { _DetVte["pvtttc"] = value; }
             }
 
-            /// <summary>What the line gives off its catalogue price.</summary>
+            /// <summary>What the line gives off its catalogue price; nothing for a line with no catalogue price.</summary>
             public decimal RemiseArtTTC
             {
-                get { return PV * QT_Vte - PVT; }
+                get { return PV == 0 ? 0 : PV * QT_Vte - PVT; }
             }
 
             /// <summary>The gift points of the line, null when it is no gift.</summary>
