@@ -137,6 +137,14 @@ namespace Tests
         }
 
         [Fact]
+        public void LignesParArticleSansCodeInterne()
+        {
+            Assert.Equal((30m, 20m), (_Md.AddDetail(_Ctx, _D.No("222"), TAction.Vente).PV, _Md.GetDetVtes()[0].PVT));
+            var sansArticle = _D.Db.Ins("critmod", new { no_modele = _D.Db.Sql("SELECT no_modele FROM critmod WHERE no_critmod = @p0", _D.Critmod1) });
+            Assert.Equal(0m, _Md.AddDetail(_Ctx, sansArticle, _D.Taille).PVT);
+        }
+
+        [Fact]
         public void JourneeRetrouveeEtMagasinHorsTaxe()
         {
             var jrn = MetierJourneeVente.AutoCreateVente(_Ctx, DateTime.Today, _D.Magasin, 1, true, true);

@@ -164,16 +164,20 @@ namespace evroBex
 
 						if (Ticket.TagMetaLienAnnulation != null)
 						{
-							long noLigvteAnnule = (long)ContexteMetier.SQLReader("SELECT no_ligvte FROM ligvte WHERE tagmeta = '" + EchapperSQL(Ticket.TagMetaLienAnnulation) + "'");
+							long? noLigvteAnnule = (long?)ContexteMetier.SQLReader("SELECT no_ligvte FROM ligvte WHERE tagmeta = '" + EchapperSQL(Ticket.TagMetaLienAnnulation) + "'");
 
-							ls.Add(new InsUpdateMagic("ligvte", new Field("no_ligvteann", noLigvteAnnule), MetierDebit.GetPrincipalMagicField("no_ligvte")));
-							ls.Add(new InsUpdateMagic("ligvte", new Field("annulation", true), noLigvteAnnule));
+							if (noLigvteAnnule.HasValue)
+							{
+								ls.Add(new InsUpdateMagic("ligvte", new Field("no_ligvteann", noLigvteAnnule.Value), MetierDebit.GetPrincipalMagicField("no_ligvte")));
+								ls.Add(new InsUpdateMagic("ligvte", new Field("annulation", true), noLigvteAnnule.Value));
+							}
 						}
 
 						if (Ticket.TagMetaLienModification != null)
 						{
-							long noLigvteModif = (long)ContexteMetier.SQLReader("SELECT no_ligvte FROM ligvte WHERE tagmeta = '" + EchapperSQL(Ticket.TagMetaLienModification) + "'");
-							ls.Add(new InsUpdateMagic("ligvte", new Field("no_ligvtemodif", noLigvteModif), MetierDebit.GetPrincipalMagicField("no_ligvte")));
+							long? noLigvteModif = (long?)ContexteMetier.SQLReader("SELECT no_ligvte FROM ligvte WHERE tagmeta = '" + EchapperSQL(Ticket.TagMetaLienModification) + "'");
+							if (noLigvteModif.HasValue)
+								ls.Add(new InsUpdateMagic("ligvte", new Field("no_ligvtemodif", noLigvteModif.Value), MetierDebit.GetPrincipalMagicField("no_ligvte")));
 						}
 						
 						if (ls.Count > 0)
@@ -492,12 +496,12 @@ namespace evroBex
 				if (Reglements != null)
 					foreach (var a in Reglements)
 					{
-						var la = a.Code.ToLower();
+						var la = a.Code?.ToLower();
 						if (la == "rf" || la == "ru" || la == "epa" || la == "era")
 							throw new LoadResources.LException("Code de règlement {0} non autorisé !", a.Code.ToUpper());
 						var modReg = md.AddModReg(a.Code, a.Montant);
 						if (modReg == null)
-							throw new LoadResources.LException("Code de règlement {0} inconnu", a.Code.ToUpper());
+							throw new LoadResources.LException("Code de règlement {0} inconnu", a.Code?.ToUpper());
 						if (a.TransactionId != null && a.TransactionId.Trim() != "")
 							modReg.TransacId = a.TransactionId;
 					}

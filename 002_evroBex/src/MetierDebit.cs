@@ -311,17 +311,16 @@ namespace evroBex
 			long No_LibTaille = 0;
 			String _Code = null;
 			
-			// If no code of type 0 exists for the article, the values stay 0 and null and are
-			// passed on as they are.
+			// If no code of type 0 exists for the article, the line is added with an empty code.
 			ContexteMetier.SQLReader(String.Format(@"SELECT a.no_critmod, a.no_libtaille, c.code 
-                        FROM article as a LEFT JOIN critcode AS cc ON(a.no_critmod = cc.no_critmod and a.no_libtaille = cc.no_libtaille) LEFT JOIN code AS c USING(no_code) WHERE c.type = {0} and a.no_article = {1} LIMIT 1", 0, No_Article), delegate(SQLReaderResult data)
+                        FROM article as a LEFT JOIN critcode AS cc ON(a.no_critmod = cc.no_critmod and a.no_libtaille = cc.no_libtaille) LEFT JOIN code AS c ON(c.no_code = cc.no_code and c.type = {0}) WHERE a.no_article = {1} ORDER BY c.code LIMIT 1", 0, No_Article), delegate(SQLReaderResult data)
 			{
 				No_Critmod = data.DataReader.GetInt64(0);
 				No_LibTaille = data.DataReader.GetInt64(1);
 				_Code = data.DataReader.GetString(2);
 			});
 			
-			return AddDetail(ContexteMetier, No_Critmod, No_LibTaille, _Code, Action, Qte, Pv);
+			return AddDetail(ContexteMetier, No_Critmod, No_LibTaille, No_Article, _Code, Action, Qte, Pv);
 		}
 		
 		public DetVte AddDetail(ContexteMetier ContexteMetier, String Code, TAction Action, int Qte = 1, Decimal? Pv = null)
@@ -509,7 +508,7 @@ namespace evroBex
                 detVte.Statut = StatutVte.Offert;
                 detVte.PVS = Decimal.Zero;
             }
-            tclassTable["code"] = Code.Trim();
+            tclassTable["code"] = Code?.Trim();
             tclassTable["pvs_p"] = num1;
             tclassTable["pvs_a"] = num2;
             // An explicit price given by the caller overrides the catalogue price, but not the
