@@ -89,6 +89,12 @@ namespace Tests
             Assert.True(mod3.IsAutre());
             Assert.True(mod3.IsAutrePossible());
             Assert.Equal((2, 1), (mod3.TailleDiffs[1].GetAttendu(true), mod3.TailleDiffs[1].GetSaisie(true)));
+
+            // A model with no article in size M: the scan is still counted, with nothing expected.
+            var c4 = _Db.Ins("critmod", new { no_modele = _Db.Ins("modele", new { code_modele = "MOD4" }) });
+            _Db.Ins("critcode", new { no_code = _Db.Ins("code", new { code = "790", type = 1 }), no_critmod = c4, no_libtaille = _M });
+            x.AddCodeBarre(ctx, "790", 1);
+            Assert.Equal((0, 1, "M"), x.GetList().Where(c => c.CodeModele == null).Select(c => (c.TailleDiffs[2].Attendu, c.TailleDiffs[2].Saisie, c.TailleDiffs[2].Libelle)).Single());
         }
 
         [Fact]

@@ -144,6 +144,9 @@ namespace SaisieCodeBarres
                 {
                     _Read(_DicComparaisons, data);
                 });
+            // A model with no article of that size holds no order line: it is counted with nothing expected.
+            if (!_DicComparaisons.ContainsKey(no_critmod))
+                _DicComparaisons.Add(no_critmod, new Comparaison());
         }
 
         public void LoadBonsMvt(ContexteMetier ContexteMetier, List<long> No_MvtMagasins)
@@ -289,7 +292,7 @@ namespace SaisieCodeBarres
 
                     int qte = data.DataReader.GetInt32(i++);
 
-                    if (no_critmod != 0)
+                    if (no_critmod != 0 && order != 0)
                     {
                         if (!_DicComparaisons.ContainsKey(no_critmod))
                         {
