@@ -352,8 +352,8 @@ namespace evroBex
 
         private DetVte AddDetail(ContexteMetier ContexteMetier, long? No_Critmod, long? No_LibTaille, long? no_article, String Code = null, TAction Action = TAction.Vente, int Qte = 1, Decimal? Pv = null)
         {
-            var tclassTable = this._LigVte.GetTables("detvte").AddNewClassTable();
-            var Taxe1 = 0L;
+            var ligDetVte = this._LigVte.GetTables("detvte").AddNewClassTable();
+            var noGroupeTaxe = 0L;
             if (No_Critmod.HasValue)
             {
                 // When an article is not given, it is resolved from model and size in the current
@@ -366,14 +366,14 @@ namespace evroBex
                         (data =>
                         {
                             no_article = data.DataReader.GetInt64(0);
-                            if (!(null == Code))
+                            if (Code != null)
                                 return;
                             Code = data.DataReader.GetString(1).ToLower();
                         }));
                 }
                 if (no_article.HasValue)
                 {
-                    tclassTable.GetTable("article").Read(ContexteMetier,
+                    ligDetVte.GetTable("article").Read(ContexteMetier,
                         new[]
                         {
               new ChampWhere("article",$"article.no_article = {no_article.Value}", "", "")
@@ -381,30 +381,26 @@ namespace evroBex
                 }
                 else if (No_LibTaille.HasValue)
                 {
-                    tclassTable.GetTable("article").GetTable("libtaille").Read(ContexteMetier,
+                    ligDetVte.GetTable("article").GetTable("libtaille").Read(ContexteMetier,
                         new[]
                         {
               new ChampWhere("libtaille", $"libtaille.no_libtaille = {No_LibTaille.Value}", "", "")
                         });
                 }
-                TClassTable table = tclassTable.GetTable("critmod");
-                table.Read(ContexteMetier,
+                TClassTable critmod = ligDetVte.GetTable("critmod");
+                critmod.Read(ContexteMetier,
                     new[]
                     {
             new ChampWhere("critmod",$"critmod.no_critmod = {No_Critmod}", "", "")
                     });
-                TClassTable tableFils = table.GetTable("modele");
-                tclassTable.GetTable("vterfs").Read(ContexteMetier,
+                TClassTable modele = critmod.GetTable("modele");
+                ligDetVte.GetTable("vterfs").Read(ContexteMetier,
                     new[]
                     {
-            new ChampWhere("vterfs",$"vterfs.no_sous_famille = {(long) tableFils["no_sous_famille"]}", "", "")
+            new ChampWhere("vterfs",$"vterfs.no_sous_famille = {(long) modele["no_sous_famille"]}", "", "")
                     });
-                Taxe1 = (long)tableFils["no_groupe_taxe"];
-                tclassTable["no_collection"] = (long)table["no_collection"];
-                if (tableFils["ecotaxeht"] != null)
-                {
-                    var count = (Decimal)tableFils["ecotaxeht"];
-                }
+                noGroupeTaxe = (long)modele["no_groupe_taxe"];
+                ligDetVte["no_collection"] = (long)critmod["no_collection"];
             }
             else
             {
@@ -412,60 +408,60 @@ namespace evroBex
                 // constant below if that setting does not convert to a number.
                 try
                 {
-                    Taxe1 = Convert.ToInt64(ContexteMetier.UserParams.LocalComportement.TaxeDefault);
+                    noGroupeTaxe = Convert.ToInt64(ContexteMetier.UserParams.LocalComportement.TaxeDefault);
                 }
                 catch
                 {
-                    Taxe1 = 16384L;
+                    noGroupeTaxe = 16384L;
                 }
             }
-            Decimal num1 = new Decimal();
-            Decimal num2 = new Decimal();
-            var detVte = new MetierDebit.DetVte(this, tclassTable);
+            Decimal pvsProchain = new Decimal();
+            Decimal pvsAncien = new Decimal();
+            var detVte = new MetierDebit.DetVte(this, ligDetVte);
             detVte.SetVendeur(GetVendeur());
             // All tax fields come from the same tax group, so a line never mixes rates from two
             // groups.
-            tclassTable["taxe1"] = _MetierJourneeVente.GetTaxe(Taxe1);
-            tclassTable["taxe1_1"] = _MetierJourneeVente.GetTaxe1(Taxe1);
-            tclassTable["taxe1_2"] = _MetierJourneeVente.GetTaxe1_2(Taxe1);
-            tclassTable["taxe2"] = _MetierJourneeVente.GetTaxe2(Taxe1);
-            tclassTable["code_tva"] = _MetierJourneeVente.GetCodeTva(Taxe1);
+            ligDetVte["taxe1"] = _MetierJourneeVente.GetTaxe(noGroupeTaxe);
+            ligDetVte["taxe1_1"] = _MetierJourneeVente.GetTaxe1(noGroupeTaxe);
+            ligDetVte["taxe1_2"] = _MetierJourneeVente.GetTaxe1_2(noGroupeTaxe);
+            ligDetVte["taxe2"] = _MetierJourneeVente.GetTaxe2(noGroupeTaxe);
+            ligDetVte["code_tva"] = _MetierJourneeVente.GetCodeTva(noGroupeTaxe);
             detVte.QT_Vte = Qte;
             detVte.Statut = StatutVte.SansPrix;
             detVte.Defectueux = false;
-            tclassTable["issoldeauto"] = false;
-            tclassTable["pvsauto"] = Decimal.Zero;
+            ligDetVte["issoldeauto"] = false;
+            ligDetVte["pvsauto"] = Decimal.Zero;
             // Filtering runs before the article prices are loaded, while AddDetail by sub-family
             // runs it last, after ValidePromo.
             Filetrage(ContexteMetier, detVte);
             if (no_article.HasValue)
             {
-                tclassTable.GetTable("article").Read(ContexteMetier,
+                ligDetVte.GetTable("article").Read(ContexteMetier,
                     new[]
                     {
             new ChampWhere("article", $"article.no_article = {no_article}", "", "")
                     });
                 if (_MetierJourneeVente._MetierMagasin.GetMagasinEnPvht())
                 {
-                    detVte.PvUHT = tclassTable.GetTable("article")["pvaht"] != null
-                        ? (Decimal)tclassTable.GetTable("article")["pvaht"]
+                    detVte.PvUHT = ligDetVte.GetTable("article")["pvaht"] != null
+                        ? (Decimal)ligDetVte.GetTable("article")["pvaht"]
                         : Decimal.Zero;
                 }
                 else
                 {
-                    detVte.PV = (Decimal)tclassTable.GetTable("article")["pva"];
+                    detVte.PV = (Decimal)ligDetVte.GetTable("article")["pva"];
                 }
                 // Solde and Promo are tested as flags, so a return action carrying one of these
                 // flags also loads both candidate prices here.
                 if ((Action & TAction.Solde) == TAction.Solde)
                 {
-                    num1 = this.PVS_P(ContexteMetier, no_article.Value, false);
-                    num2 = this.PVS_A(ContexteMetier, no_article.Value, false);
+                    pvsProchain = this.PVS_P(ContexteMetier, no_article.Value, false);
+                    pvsAncien = this.PVS_A(ContexteMetier, no_article.Value, false);
                 }
                 else if ((Action & TAction.Promo) == TAction.Promo)
                 {
-                    num1 = this.PVS_P(ContexteMetier, no_article.Value, true);
-                    num2 = this.PVS_A(ContexteMetier, no_article.Value, true);
+                    pvsProchain = this.PVS_P(ContexteMetier, no_article.Value, true);
+                    pvsAncien = this.PVS_A(ContexteMetier, no_article.Value, true);
                 }
                 else if ((Action & TAction.Cadeau) == TAction.Cadeau)
                 {
@@ -474,32 +470,32 @@ namespace evroBex
                 }
                 else
                 {
-                    var p = this.P_PVS(ContexteMetier, no_article.Value);
-                    var num3 = this.P_PVP(ContexteMetier, no_article.Value);
+                    var pvsSolde = this.P_PVS(ContexteMetier, no_article.Value);
+                    var pvsPromo = this.P_PVP(ContexteMetier, no_article.Value);
                     // When both an automatic sale price and a promotion price exist, the lower one
                     // wins and the other is cleared. On a tie the sale price is kept.
-                    if (p != Decimal.Zero & num3 != Decimal.Zero)
+                    if (pvsSolde != Decimal.Zero && pvsPromo != Decimal.Zero)
                     {
-                        if (p <= num3)
-                            num3 = new Decimal();
+                        if (pvsSolde <= pvsPromo)
+                            pvsPromo = new Decimal();
                         else
-                            p = new Decimal();
+                            pvsSolde = new Decimal();
                     }
-                    if (p != Decimal.Zero)
+                    if (pvsSolde != Decimal.Zero)
                     {
                         detVte.Statut = StatutVte.AvecPrixSolde;
-                        detVte.PVS = p;
+                        detVte.PVS = pvsSolde;
                         // The line is marked as auto-priced, and the price found is stored in
                         // pvsauto next to the line price.
-                        tclassTable["issoldeauto"] = true;
-                        tclassTable["pvsauto"] = p;
+                        ligDetVte["issoldeauto"] = true;
+                        ligDetVte["pvsauto"] = pvsSolde;
                     }
-                    else if (num3 != Decimal.Zero)
+                    else if (pvsPromo != Decimal.Zero)
                     {
                         detVte.Statut = StatutVte.AvecPrixPromo;
-                        detVte.PVS = num3;
-                        tclassTable["issoldeauto"] = true;
-                        tclassTable["pvsauto"] = num3;
+                        detVte.PVS = pvsPromo;
+                        ligDetVte["issoldeauto"] = true;
+                        ligDetVte["pvsauto"] = pvsPromo;
                     }
                 }
             }
@@ -508,9 +504,9 @@ namespace evroBex
                 detVte.Statut = StatutVte.Offert;
                 detVte.PVS = Decimal.Zero;
             }
-            tclassTable["code"] = Code?.Trim();
-            tclassTable["pvs_p"] = num1;
-            tclassTable["pvs_a"] = num2;
+            ligDetVte["code"] = Code?.Trim();
+            ligDetVte["pvs_p"] = pvsProchain;
+            ligDetVte["pvs_a"] = pvsAncien;
             // An explicit price given by the caller overrides the catalogue price, but not the
             // sale or promotion price already set in PVS.
             if (Pv.HasValue)
@@ -518,7 +514,7 @@ namespace evroBex
                 if (_MetierJourneeVente._MetierMagasin.GetMagasinEnPvht()) detVte.PvUHT = Pv.Value;
                 else detVte.PV = Pv.Value;
             }
-            tclassTable["heure"] = DateTime.UtcNow;
+            ligDetVte["heure"] = DateTime.UtcNow;
             detVte.GroupeEdit = _GroupeEdit;
             // The switch matches exact action values, unlike the flag tests above. An action made
             // of several combined flags matches no case and keeps quantity and status as already
@@ -530,24 +526,23 @@ namespace evroBex
                     break;
                 case TAction.Solde:
                     // A price already set by the automatic lookup is kept. Otherwise the next
-                    // price (num1) comes first for a sale, and the previous price (num2) comes
-                    // first for a return.
+                    // price comes first for a sale, and the previous price comes first for a return.
                     if (!detVte.IsSoldeOrPromo)
                     {
-                        if (num1 != Decimal.Zero)
-                            detVte.PVS = num1;
-                        else if (num2 != Decimal.Zero)
-                            detVte.PVS = num2;
+                        if (pvsProchain != Decimal.Zero)
+                            detVte.PVS = pvsProchain;
+                        else if (pvsAncien != Decimal.Zero)
+                            detVte.PVS = pvsAncien;
                     }
                     detVte.Statut = StatutVte.AvecPrixSolde;
                     break;
                 case TAction.RetourSolde:
                     if (!detVte.IsSoldeOrPromo)
                     {
-                        if (num2 != Decimal.Zero)
-                            detVte.PVS = num2;
-                        else if (num1 != Decimal.Zero)
-                            detVte.PVS = num1;
+                        if (pvsAncien != Decimal.Zero)
+                            detVte.PVS = pvsAncien;
+                        else if (pvsProchain != Decimal.Zero)
+                            detVte.PVS = pvsProchain;
                     }
                     detVte.QT_Vte = -1;
                     detVte.Statut = StatutVte.AvecPrixSolde;
@@ -555,20 +550,20 @@ namespace evroBex
                 case TAction.Promo:
                     if (!detVte.IsSoldeOrPromo)
                     {
-                        if (num1 != Decimal.Zero)
-                            detVte.PVS = num1;
-                        else if (num2 != Decimal.Zero)
-                            detVte.PVS = num2;
+                        if (pvsProchain != Decimal.Zero)
+                            detVte.PVS = pvsProchain;
+                        else if (pvsAncien != Decimal.Zero)
+                            detVte.PVS = pvsAncien;
                     }
                     detVte.Statut = StatutVte.AvecPrixPromo;
                     break;
                 case TAction.RetourPromo:
                     if (!detVte.IsSoldeOrPromo)
                     {
-                        if (num2 != Decimal.Zero)
-                            detVte.PVS = num2;
-                        else if (num1 != Decimal.Zero)
-                            detVte.PVS = num1;
+                        if (pvsAncien != Decimal.Zero)
+                            detVte.PVS = pvsAncien;
+                        else if (pvsProchain != Decimal.Zero)
+                            detVte.PVS = pvsProchain;
                     }
                     detVte.QT_Vte = -1;
                     detVte.Statut = StatutVte.AvecPrixPromo;
@@ -580,10 +575,10 @@ namespace evroBex
                 case TAction.RetourDefectueuxSolde:
                     if (!detVte.IsSoldeOrPromo)
                     {
-                        if (num2 != Decimal.Zero)
-                            detVte.PVS = num2;
-                        else if (num1 != Decimal.Zero)
-                            detVte.PVS = num1;
+                        if (pvsAncien != Decimal.Zero)
+                            detVte.PVS = pvsAncien;
+                        else if (pvsProchain != Decimal.Zero)
+                            detVte.PVS = pvsProchain;
                     }
                     detVte.QT_Vte = -1;
                     detVte.Statut = StatutVte.AvecPrixSolde;
@@ -592,10 +587,10 @@ namespace evroBex
                 case TAction.RetourDefectueuxPromo:
                     if (!detVte.IsSoldeOrPromo)
                     {
-                        if (num2 != Decimal.Zero)
-                            detVte.PVS = num2;
-                        else if (num1 != Decimal.Zero)
-                            detVte.PVS = num1;
+                        if (pvsAncien != Decimal.Zero)
+                            detVte.PVS = pvsAncien;
+                        else if (pvsProchain != Decimal.Zero)
+                            detVte.PVS = pvsProchain;
                     }
                     detVte.QT_Vte = -1;
                     detVte.Statut = StatutVte.AvecPrixPromo;
@@ -632,34 +627,34 @@ namespace evroBex
 		{
 			TClassTable _LigDetVte = _LigVte.GetTables("detvte").AddNewClassTable();
 
-            long? Taxe1 = null;
+            long? NoGroupeTaxe = null;
 
 			if (No_Sous_Famille != null)
 			{
 				_LigDetVte.GetTable("vterfs").Read(ContexteMetier, new[] { new ChampWhere("vterfs", "vterfs.no_sous_famille = " + No_Sous_Famille, "", "") });
-				Taxe1 = (long?)_LigDetVte.GetTable("vterfs")["no_groupe_taxe"];
+				NoGroupeTaxe = (long?)_LigDetVte.GetTable("vterfs")["no_groupe_taxe"];
             }
 			// A sub-family with no tax group, or a missing sub-family, uses the default tax group
 			// as for lines without a model.
-			if (Taxe1 == null)
+			if (NoGroupeTaxe == null)
 			{
 				try
 				{
-					Taxe1 = Convert.ToInt64(ContexteMetier.UserParams.LocalComportement.TaxeDefault);
+					NoGroupeTaxe = Convert.ToInt64(ContexteMetier.UserParams.LocalComportement.TaxeDefault);
 				}
 				catch
 				{
-					Taxe1 = 16384;
+					NoGroupeTaxe = 16384;
 				}
 			}
 			
 			DetVte _DetVte = new DetVte(this, _LigDetVte);
 			_DetVte.SetVendeur(GetVendeur());
-			_LigDetVte["taxe1"] = _MetierJourneeVente.GetTaxe(Taxe1.Value);
-			_LigDetVte["taxe1_1"] = _MetierJourneeVente.GetTaxe1(Taxe1.Value);
-            _LigDetVte["taxe1_2"] = _MetierJourneeVente.GetTaxe1_2(Taxe1.Value);
-			_LigDetVte["taxe2"] = _MetierJourneeVente.GetTaxe2(Taxe1.Value);
-			_LigDetVte["code_tva"] = _MetierJourneeVente.GetCodeTva(Taxe1.Value);
+			_LigDetVte["taxe1"] = _MetierJourneeVente.GetTaxe(NoGroupeTaxe.Value);
+			_LigDetVte["taxe1_1"] = _MetierJourneeVente.GetTaxe1(NoGroupeTaxe.Value);
+            _LigDetVte["taxe1_2"] = _MetierJourneeVente.GetTaxe1_2(NoGroupeTaxe.Value);
+			_LigDetVte["taxe2"] = _MetierJourneeVente.GetTaxe2(NoGroupeTaxe.Value);
+			_LigDetVte["code_tva"] = _MetierJourneeVente.GetCodeTva(NoGroupeTaxe.Value);
 			_DetVte.QT_Vte = Qte;
 			// A price given by the caller goes into the entered unit price, and not into PV as in
 			// the other overloads.
