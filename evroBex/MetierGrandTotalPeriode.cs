@@ -223,28 +223,27 @@ namespace evroBex
                 }
 
                 //On mets les deux bouts de champs ensemble
-                Replication.Instructions I = new Replication.Instructions();
+                Replication.Instructions instructions = new Replication.Instructions();
 
                 // Insert-or-update keyed on the period code, so a second unsigned run rewrites the
                 // same row instead of adding another.
-                Replication.InstInsertToUpdateMagic Insert = new Replication.InstInsertToUpdateMagic("grandtotalperiode", listField.ToArray());
-                I.Add(Insert);
+                instructions.Add(new Replication.InstInsertToUpdateMagic("grandtotalperiode", listField.ToArray()));
 
                 if (Signe)
                 {
                     // The row is signed and sent on its own before the archive is built, so the
                     // archive and the terminer flag are produced only after the signed row has
                     // been sent.
-                    I.Add(new Replication.InsSignerVente("grandtotalperiode", new Replication.MagicField("code_grandtotalperiode", ids_report, Replication.MagicNumber.CreateMagic())));
-                    ContexteMetier.SendToReplicateur(I);
-                    I.Clear();
-                    I.Add(new Replication.InsArchive(dtdeb, ids_report, Replication.InsArchive.TypeGeneneration.Mensuel));
+                    instructions.Add(new Replication.InsSignerVente("grandtotalperiode", new Replication.MagicField("code_grandtotalperiode", ids_report, Replication.MagicNumber.CreateMagic())));
+                    ContexteMetier.SendToReplicateur(instructions);
+                    instructions.Clear();
+                    instructions.Add(new Replication.InsArchive(dtdeb, ids_report, Replication.InsArchive.TypeGeneneration.Mensuel));
                     // terminer is set last; it is the flag that makes a later run return
                     // NONECLOTED for this month.
-                    I.Add(new Replication.InsUpdateConditionMagic("grandtotalperiode", new Replication.Field[] { new Replication.Field("terminer", true) }, $"code_grandtotalperiode = {ids_report}"));
+                    instructions.Add(new Replication.InsUpdateConditionMagic("grandtotalperiode", new Replication.Field[] { new Replication.Field("terminer", true) }, $"code_grandtotalperiode = {ids_report}"));
                 }
 
-                ContexteMetier.SendToReplicateur(I);
+                ContexteMetier.SendToReplicateur(instructions);
 
                 //Mise en place de la date limite si c'est en sécure
                 if (Signe)
@@ -409,22 +408,21 @@ namespace evroBex
                 }
 
                 //On mets les deux bouts de champs ensemble
-                Replication.Instructions I = new Replication.Instructions();
-                Replication.InstInsertToUpdateMagic Insert = new Replication.InstInsertToUpdateMagic("grandtotalperiodeexercice", listField.ToArray());
-                I.Add(Insert);
+                Replication.Instructions instructions = new Replication.Instructions();
+                instructions.Add(new Replication.InstInsertToUpdateMagic("grandtotalperiodeexercice", listField.ToArray()));
 
                 if (Signe)
                 {
-                    I.Add(new Replication.InsSignerVente("grandtotalperiodeexercice", new Replication.MagicField("code_grandtotalperiodeexercice", ids_report, Replication.MagicNumber.CreateMagic())));
+                    instructions.Add(new Replication.InsSignerVente("grandtotalperiodeexercice", new Replication.MagicField("code_grandtotalperiodeexercice", ids_report, Replication.MagicNumber.CreateMagic())));
 
-                    ContexteMetier.SendToReplicateur(I);
-                    I.Clear();
+                    ContexteMetier.SendToReplicateur(instructions);
+                    instructions.Clear();
 
-                    I.Add(new Replication.InsArchive(DateTraitement, ids_report, Replication.InsArchive.TypeGeneneration.Exercice));
-                    I.Add(new Replication.InsUpdateConditionMagic("grandtotalperiodeexercice", new Replication.Field[] { new Replication.Field("terminer", true) }, $"code_grandtotalperiodeexercice = {ids_report}"));
+                    instructions.Add(new Replication.InsArchive(DateTraitement, ids_report, Replication.InsArchive.TypeGeneneration.Exercice));
+                    instructions.Add(new Replication.InsUpdateConditionMagic("grandtotalperiodeexercice", new Replication.Field[] { new Replication.Field("terminer", true) }, $"code_grandtotalperiodeexercice = {ids_report}"));
                 }
 
-                ContexteMetier.SendToReplicateur(I);
+                ContexteMetier.SendToReplicateur(instructions);
                 //Mise en place de la date limite si c'est en sécure
                 if (Signe)
                     ((ralrifen_Systeme.Parametre.MetierParametre)ContexteMetier.UserParams).SetDateLimite(ContexteMetier, DateTraitement.AddMonths(1));
@@ -439,8 +437,7 @@ namespace evroBex
         /// </summary>
         public static int CalulGrandTotalPeriode(ContexteReplicateur ContexteMetier, DateTime DateTraitement, bool Signe)
         {
-            GenerationArchive X = new GenerationArchive();
-            return X.CalulGrandTotalPeriode(ContexteMetier, DateTraitement, Signe);
+            return new GenerationArchive().CalulGrandTotalPeriode(ContexteMetier, DateTraitement, Signe);
         }
 
         /// <summary>
@@ -449,8 +446,7 @@ namespace evroBex
         /// </summary>
         public static int CalulGrandTotalPeriodeExercice(ContexteReplicateur ContexteMetier, DateTime DateTraitement, bool Signe)
         {
-            GenerationArchive X = new GenerationArchive();
-            return X.CalulGrandTotalPeriodeExercice(ContexteMetier, DateTraitement, Signe);
+            return new GenerationArchive().CalulGrandTotalPeriodeExercice(ContexteMetier, DateTraitement, Signe);
         }
 
         /// <summary>
@@ -586,8 +582,7 @@ namespace evroBex
                     line.Append(Signature.FormatNF525DocumentDecimal(data.DataReader.GetDecimal(++i))); line.Append("\t");
                     line.Append(Signature.FormatNF525DocumentDecimal(data.DataReader.GetDecimal(++i))); line.Append("\t");
                     line.Append(Signature.FormatNF525DocumentGDH(data.DataReader.GetDateTime(++i))); line.Append("\t"); line.Replace(',', ';');
-                    var txt = data.DataReader.GetString(++i);
-                    line.Append(txt); line.Replace('\t', ',');
+                    line.Append(data.DataReader.GetString(++i)); line.Replace('\t', ',');
                     sw.WriteLine(line.ToString());
                 });
 
@@ -605,8 +600,7 @@ namespace evroBex
                     line.Append(Signature.FormatNF525DocumentDecimal(data.DataReader.GetDecimal(++i))); line.Append("\t");
                     line.Append(Signature.FormatNF525DocumentDecimal(data.DataReader.GetDecimal(++i))); line.Append("\t");
                     line.Append(Signature.FormatNF525DocumentGDH(data.DataReader.GetDateTime(++i))); line.Append("\t"); line.Replace(',', ';');
-                    var txt = data.DataReader.GetString(++i);
-                    line.Append(txt); line.Replace('\t', ',');
+                    line.Append(data.DataReader.GetString(++i)); line.Replace('\t', ',');
                     sw.WriteLine(line.ToString());
                 });
 
@@ -622,8 +616,7 @@ namespace evroBex
                      line.Append(Signature.FormatNF525DocumentDecimal(data.DataReader.GetDecimal(++i))); line.Append("\t");
                      line.Append(Signature.FormatNF525DocumentDecimal(data.DataReader.GetDecimal(++i))); line.Append("\t");
                      line.Append(Signature.FormatNF525DocumentGDH(data.DataReader.GetDateTime(++i))); line.Append("\t"); line.Replace(',', ';');
-                     var txt = data.DataReader.GetString(++i);
-                     line.Append(txt); line.Replace('\t', ',');
+                     line.Append(data.DataReader.GetString(++i)); line.Replace('\t', ',');
                      sw.WriteLine(line.ToString());
                  });
 
@@ -639,8 +632,7 @@ namespace evroBex
                     line.Append(Signature.FormatNF525DocumentDecimal(data.DataReader.GetDecimal(++i))); line.Append("\t");
                     line.Append(Signature.FormatNF525DocumentDecimal(data.DataReader.GetDecimal(++i))); line.Append("\t");
                     line.Append(Signature.FormatNF525DocumentGDH(data.DataReader.GetDateTime(++i))); line.Append("\t"); line.Replace(',', ';');
-                    var txt = data.DataReader.GetString(++i);
-                    line.Append(txt); line.Replace('\t', ',');
+                    line.Append(data.DataReader.GetString(++i)); line.Replace('\t', ',');
                     sw.WriteLine(line.ToString());
                 });
             }
