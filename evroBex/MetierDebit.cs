@@ -280,13 +280,13 @@ namespace evroBex
                 {
                     var detVte = new MetierDebit.DetVte(this, e);
                     list.Add(detVte);
-                    var table = e.GetTable("article");
+                    var article = e.GetTable("article");
 
                     // Lines without a loaded article, or marked for deletion, are still returned
                     // but are not counted in the quantity per article.
-                    if (!table.IsPrimaryKey || ((OpMaj)e["maj"]) == OpMaj.Suppression)
+                    if (!article.IsPrimaryKey || ((OpMaj)e["maj"]) == OpMaj.Suppression)
                         continue;
-                    long key = (long)table["no_article"];
+                    long key = (long)article["no_article"];
                     if (_DicVte.ContainsKey(key))
                     {
                         _DicVte[key] += detVte.QT_Vte;
